@@ -60,7 +60,7 @@ internal static class Program
         }
 
         ExtractPayload(destExe);
-        File.Copy(Environment.ProcessPath ?? Application.ExecutablePath, uninstallExe, overwrite: true);
+        File.Copy(Application.ExecutablePath, uninstallExe, overwrite: true);
 
         if (!upgrade)
         {
@@ -140,6 +140,7 @@ internal static class Program
         {
             var desktopLnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "Desktop Group.lnk");
             if (File.Exists(desktopLnk)) File.Delete(desktopLnk);
+            File.Delete(Path.ChangeExtension(desktopLnk, ".url"));
         }
         catch { }
         try
