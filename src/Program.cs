@@ -33,6 +33,7 @@ internal static class Program
         }
         catch (Exception ex)
         {
+            Environment.ExitCode = 1;
             if (!silent)
                 MessageBox.Show(ex.Message, "Desktop Group Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
@@ -79,7 +80,7 @@ internal static class Program
         }
         else
         {
-            // Re-apply write access after exe overwrite.
+            // Re-apply write access after exe overwrite (the exes stay read-only for Users).
             GrantUsersModify(destDir);
         }
 
@@ -173,6 +174,9 @@ internal static class Program
         }
         catch { }
 
+        if (!silent)
+            MessageBox.Show("Đã gỡ cài đặt.", ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+
         // Tự xóa Uninstall.exe sau khi tiến trình này kết thúc (dùng .bat)
         try
         {
@@ -190,9 +194,6 @@ internal static class Program
             });
         }
         catch { }
-
-        if (!silent)
-            MessageBox.Show("Đã gỡ cài đặt.", ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     static void ExtractPayload(string destExe)
@@ -249,6 +250,13 @@ internal static class Program
             };
             using var p = Process.Start(psi);
             p?.WaitForExit(8000);
+            // DeskGroup.exe / Uninstall.exe run elevated: Users may only read and run them
+            foreach (var exe in new[] { ExeName, "Uninstall.exe" }.Select(n => Path.Combine(dir, n)).Where(File.Exists))
+            {
+                psi.Arguments = $"\"{exe}\" /inheritance:r /grant:r *S-1-5-18:F *S-1-5-32-544:F *S-1-5-32-545:RX";
+                using var q = Process.Start(psi);
+                q?.WaitForExit(8000);
+            }
         }
         catch { }
     }

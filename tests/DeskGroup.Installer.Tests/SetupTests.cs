@@ -4,6 +4,7 @@ using System.Xml.Linq;
 namespace DeskGroup.Installer.Tests;
 
 /// <summary>Runs the built setup under Mono in a new folder that stands for Program Files.</summary>
+[System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public sealed class SetupTests : IDisposable
 {
     static readonly string Repo = FindRepo();
@@ -23,17 +24,43 @@ public sealed class SetupTests : IDisposable
         return dir.FullName;
     }
 
-    void Run(string exe, params string[] args)
+    Process Start(string exe, params string[] args)
     {
         var psi = new ProcessStartInfo("mono") { WorkingDirectory = work, UseShellExecute = false };
         psi.ArgumentList.Add(exe);
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["MONO_REGISTRY_PATH"] = At("registry");
         psi.Environment["PATH"] = Path.Combine(Repo, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
-        using var p = Process.Start(psi)!;
+        return Process.Start(psi)!;
+    }
+
+    void Run(string exe, params string[] args)
+    {
+        using var p = Start(exe, args);
         Assert.True(p.WaitForExit(60_000), "the setup did not end");
         Assert.Equal(0, p.ExitCode);
     }
+
+    /// <summary>Runs xdotool on the display of the test; `search --sync` waits for the dialog.</summary>
+    static void Xdotool(params string[] args)
+    {
+        using var x = Process.Start("xdotool", args);
+        Assert.True(x.WaitForExit(30_000), "xdotool found no dialog");
+    }
+
+    /// <summary>Presses Enter, the default button, in the dialog with this title.</summary>
+    static void PressEnter(string title) =>
+        Xdotool("search", "--sync", "--name", $"^{title}$", "windowfocus", "--sync", "key", "Return");
+
+    void AssertInstallFolderGoes()
+    {
+        var until = DateTime.UtcNow.AddSeconds(15);
+        while (Directory.Exists(At("DeskGroup")) && DateTime.UtcNow < until) Thread.Sleep(200);
+        Assert.False(Directory.Exists(At("DeskGroup")));
+    }
+
+    static void AssertUsersMayNotWrite(string path) =>
+        Assert.Equal(UnixFileMode.None, File.GetUnixFileMode(path) & (UnixFileMode.GroupWrite | UnixFileMode.OtherWrite));
 
     public void Dispose() => Directory.Delete(work, recursive: true);
 
@@ -45,6 +72,9 @@ public sealed class SetupTests : IDisposable
         Assert.Equal(File.ReadAllBytes(Payload), File.ReadAllBytes(At("DeskGroup", "DeskGroup.exe")));
         Assert.Equal(File.ReadAllBytes(Installer), File.ReadAllBytes(At("DeskGroup", "Uninstall.exe")));
         Assert.Empty(Directory.EnumerateFileSystemEntries(At("DeskGroup", "Boxes")));
+        Assert.True(File.GetUnixFileMode(At("DeskGroup", "Boxes")).HasFlag(UnixFileMode.OtherWrite));
+        AssertUsersMayNotWrite(At("DeskGroup", "DeskGroup.exe"));
+        AssertUsersMayNotWrite(At("DeskGroup", "Uninstall.exe"));
         Assert.Contains(XDocument.Load(Path.Combine(UninstallKeyDir, "values.xml")).Root!.Elements("value"),
             v => (string?)v.Attribute("name") == "DisplayName" && v.Value == "Desktop Group");
     }
@@ -76,8 +106,22 @@ public sealed class SetupTests : IDisposable
         Assert.False(File.Exists(At("Desktop Group.url")));
         Assert.False(Directory.Exists(At("Programs", "Desktop Group")));
         Assert.False(Directory.Exists(UninstallKeyDir));
-        var until = DateTime.UtcNow.AddSeconds(15);
-        while (Directory.Exists(At("DeskGroup")) && DateTime.UtcNow < until) Thread.Sleep(200);
-        Assert.False(Directory.Exists(At("DeskGroup")));
+        AssertInstallFolderGoes();
+    }
+
+    [Fact]
+    public void Uninstall_WithDialogs_RemovesInstallFolderOnlyAfterTheLastDialogCloses()
+    {
+        Run(Installer, "/S");
+
+        using var uninstaller = Start(At("DeskGroup", "Uninstall.exe"), "/uninstall");
+        PressEnter("Desktop Group Uninstall");
+        Xdotool("search", "--sync", "--name", "^Desktop Group$");
+        Thread.Sleep(4000);
+        Assert.True(File.Exists(At("DeskGroup", "Uninstall.exe")), "the folder was cleaned up while the uninstaller still ran");
+
+        PressEnter("Desktop Group");
+        Assert.True(uninstaller.WaitForExit(30_000), "the uninstaller did not end");
+        AssertInstallFolderGoes();
     }
 }
