@@ -41,16 +41,17 @@ public sealed class SetupTests : IDisposable
         Assert.Equal(0, p.ExitCode);
     }
 
-    /// <summary>Runs xdotool on the display of the test; `search --sync` waits for the dialog.</summary>
+    /// <summary>Runs xdotool on the display of the test; `search --sync --onlyvisible` waits until the dialog is shown.</summary>
     static void Xdotool(params string[] args)
     {
         using var x = Process.Start("xdotool", args);
         Assert.True(x.WaitForExit(30_000), "xdotool found no dialog");
+        Assert.Equal(0, x.ExitCode);
     }
 
     /// <summary>Presses Enter, the default button, in the dialog with this title.</summary>
     static void PressEnter(string title) =>
-        Xdotool("search", "--sync", "--name", $"^{title}$", "windowfocus", "--sync", "key", "Return");
+        Xdotool("search", "--sync", "--onlyvisible", "--name", $"^{title}$", "windowfocus", "--sync", "key", "Return");
 
     void AssertInstallFolderGoes()
     {
@@ -116,7 +117,7 @@ public sealed class SetupTests : IDisposable
 
         using var uninstaller = Start(At("DeskGroup", "Uninstall.exe"), "/uninstall");
         PressEnter("Desktop Group Uninstall");
-        Xdotool("search", "--sync", "--name", "^Desktop Group$");
+        Xdotool("search", "--sync", "--onlyvisible", "--name", "^Desktop Group$");
         Thread.Sleep(4000);
         Assert.True(File.Exists(At("DeskGroup", "Uninstall.exe")), "the folder was cleaned up while the uninstaller still ran");
 
